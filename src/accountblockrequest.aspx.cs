@@ -270,6 +270,7 @@ public class AccountBlockRequest : FT.BasePageUI, System.Web.SessionState.IRequi
                         Stream requestStream = request.GetRequestStream();
                         requestStream.Write(postBytes, 0, postBytes.Length);
                         requestStream.Close();
+                        request.GetResponse().Close();
                         div_VBMessage.Visible = true;
                     }
                     else

@@ -27,6 +27,7 @@ class Site:
 
     def __init__(self, folder):
         self.folder, self.out = folder, folder / 'out.txt'
+        (folder / 'sessions.txt').write_text(SESSIONS)
 
     def __call__(self, **settings):
         """The page served with these settings (restarted when they change), as a function that requests
@@ -40,7 +41,6 @@ class Site:
             for key, value in settings.items():
                 config = re.sub('(key="%s" value=")[^"]*' % key, lambda match: match.group(1) + value, config)
             (root / 'web.config').write_text(config)
-            (self.folder / 'sessions.txt').write_text(SESSIONS)
             self.server = subprocess.Popen(['./start.sh', str(root), str(self.folder / 'sessions.txt')], cwd=REPO,
                                            stdout=self.out.open('w'), stderr=subprocess.STDOUT, start_new_session=True)
             self.settings = settings

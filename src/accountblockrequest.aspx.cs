@@ -296,10 +296,10 @@ public class AccountBlockRequest : FT.BasePageUI, System.Web.SessionState.IRequi
         int intResult = 0;
         try
         {
-            SqlConnection oWebAdmConn = new SqlConnection(GenericConfigManager.WEBADMIN_CONN_STRING);
+            using SqlConnection oWebAdmConn = new SqlConnection(GenericConfigManager.WEBADMIN_CONN_STRING);
             oWebAdmConn.Open();
 
-            if (strProduct == "WAVE2")
+            if (strProduct.ToUpper() == "WAVE2")
             {
                 strProduct = "WAVE";
             }

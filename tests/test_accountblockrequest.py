@@ -146,7 +146,7 @@ def test_webhook_is_notified_of_each_request(site):
     class Listener(http.server.BaseHTTPRequestHandler):
         def do_POST(self):
             bodies.append(self.rfile.read(int(self.headers['Content-Length'])).decode())
-            self.send_response(200)
+            self.send_response(500 if len(bodies) > 3 else 200)
             self.end_headers()
 
     listener = http.server.ThreadingHTTPServer(('127.0.0.1', 0), Listener)
@@ -155,6 +155,8 @@ def test_webhook_is_notified_of_each_request(site):
     for ucc in ('C1', 'C2', 'C3'):
         body, calls = page({'type': 1, 'ucc': ucc, 'GroupId': 'G1', 'Product': 'WAVE'})
         assert calls == [(ucc, 'G1', 'WAVE')] and 'id="div_VBMessage"' in body
+    body, calls = page({'type': 1, 'ucc': 'C4', 'GroupId': 'G1', 'Product': 'WAVE'})
+    assert 'id="div_error"' in body and 'div_VBMessage' not in body
     listener.shutdown()
-    assert [re.sub(r'\d{8}T\d{6}$', 'T', body) for body in bodies] == [
+    assert [re.sub(r'\d{8}T\d{6}$', 'T', body) for body in bodies[:3]] == [
         'ucc=%s&type=B&app=WAVE&reqDateTime=T' % ucc for ucc in ('C1', 'C2', 'C3')]

@@ -110,12 +110,12 @@ public class AccountBlockRequest : FT.BasePageUI, System.Web.SessionState.IRequi
         {
             if (Request.QueryString.Count > 0)
             {
-                string strType = Convert.ToString(Request.QueryString["type"]);
+                string strType = Request.QueryString["type"];
                 if (strType == "1" || strType == "2")
                 {
                     if (Request.QueryString["enct"] != null)
                     {
-                        string strenct = Convert.ToString(Request.QueryString["enct"]);
+                        string strenct = Request.QueryString["enct"];
 
                         if (strType == "1")
                         {
@@ -124,7 +124,7 @@ public class AccountBlockRequest : FT.BasePageUI, System.Web.SessionState.IRequi
 
                             try
                             {
-                                dataBytes = Convert.FromBase64String(Convert.ToString(Request.QueryString["enct"]));
+                                dataBytes = Convert.FromBase64String(strenct);
                             }
                             catch { }
 
@@ -159,23 +159,23 @@ public class AccountBlockRequest : FT.BasePageUI, System.Web.SessionState.IRequi
             {
                 if (nvQS["ucc"] != null)
                 {
-                    strUserId = Convert.ToString(nvQS["ucc"]).Trim();
+                    strUserId = nvQS["ucc"].Trim();
                 }
                 if (nvQS["GroupId"] != null)
                 {
-                    strGroupId = Convert.ToString(nvQS["GroupId"]).Trim();
+                    strGroupId = nvQS["GroupId"].Trim();
                 }
                 if (nvQS["Product"] != null)
                 {
-                    strProduct = Convert.ToString(nvQS["Product"].Trim());
+                    strProduct = nvQS["Product"].Trim();
                 }
                 if (nvQS["theme"] != null)
                 {
-                    strTheme = Convert.ToString(nvQS["theme"].Trim());
+                    strTheme = nvQS["theme"].Trim();
                 }
                 if (nvQS["Id"] != null)
                 {
-                    strSessionId = Convert.ToString(nvQS["Id"].Trim());
+                    strSessionId = nvQS["Id"].Trim();
                 }
 
                 if (strProduct.ToUpper() == "WAVE")

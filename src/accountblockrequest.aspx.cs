@@ -255,16 +255,15 @@ public class AccountBlockRequest : FT.BasePageUI, System.Web.SessionState.IRequi
                     // for WebHook Url
                     else if (!string.IsNullOrEmpty(strVoluntaryBlockWebHookUrl.Trim()))
                     {
-                        HttpWebRequest request = null;  //initialize
-                        request = (HttpWebRequest)HttpWebRequest.Create(strVoluntaryBlockWebHookUrl);
+                        HttpWebRequest request = (HttpWebRequest)HttpWebRequest.Create(strVoluntaryBlockWebHookUrl);
                         request.Method = "POST";
                         request.ContentType = "application/x-www-form-urlencoded";
                         request.UserAgent = "Mozilla/4.0 (compatible; MSIE 6.0; Windows NT 5.2; SV1; CK={CVxk71YSfgiE6+6P6ftT7lWzblrdvMbRqavYf/6OcMIH8wfE6iK7TNkcwFAsxeChX7qRAlQhvPWso3KI6Jthvnvls9scl+OnAEhsgv+tuvs=}; .NET CLR 1.1.4322; .NET CLR 2.0.50727)";
-                        string poststring = "ucc=" + strUserId + "&type=" + "B" + "&app=" + strProduct + "&reqDateTime=" + _Time;
+                        string poststring = "ucc=" + strUserId + "&type=B&app=" + strProduct + "&reqDateTime=" + _Time;
 
                         ErrorLog.WriteLog("AccountBlockRequest.aspx", "LoadAccountBlock", "VoluntaryBlockWebHookUrl[POST] - " + strVoluntaryBlockWebHookUrl + ":" + poststring);
 
-                        byte[] postBytes = System.Text.Encoding.UTF8.GetBytes(poststring.ToString());
+                        byte[] postBytes = System.Text.Encoding.UTF8.GetBytes(poststring);
                         request.ContentLength = postBytes.Length;
                         request.AllowAutoRedirect = true;
                         Stream requestStream = request.GetRequestStream();
